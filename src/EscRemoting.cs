@@ -99,6 +99,11 @@ namespace CaldaNix
 
         public virtual void Close()
         {
+            if ( tcpChannel != null )
+            {
+                ChannelServices.UnregisterChannel( tcpChannel );
+                tcpChannel = null;
+            }
         }
 
 

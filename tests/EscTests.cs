@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -11,10 +12,11 @@ namespace CaldaNix
 	/// Tests der Jobs mit eigener Registry (MONO_REGISTRY_PATH) und eigener Ring-Datei (ESCFUNC_SIM).
 	/// Alle in einer Klasse, damit xunit sie nicht parallel ausführt.
 	/// </summary>
-	public class EscTests
+	public class EscTests : IDisposable
 	{
 		private static readonly string dir = Path.Combine(Path.GetTempPath(), "esc-tests-" + Guid.NewGuid());
 		private static readonly int port = FreePort();
+		private EscRemoting remoting;
 
 		static EscTests()
 		{
@@ -32,6 +34,12 @@ namespace CaldaNix
 			GC.Collect();
 			GC.WaitForPendingFinalizers();
 			new EscFuncProxy().ResetExecuted = false;
+		}
+
+		public void Dispose()
+		{
+			if (remoting != null)
+			{ remoting.Close(); }
 		}
 
 		private static int FreePort()
@@ -63,6 +71,15 @@ namespace CaldaNix
 			Station("Kcp", kcpName, kcpIp);
 			for (int i = 0; i < controllers.Length; i += 2)
 			{ Station("Controller" + (i / 2 + 1), controllers[i], controllers[i + 1]); }
+		}
+
+		private static bool RequestReset()
+		{
+			EscFuncProxy proxy = new EscFuncProxy();
+			proxy.EscResetRequest();
+			for (int t = 0; t < 50 && !proxy.ResetExecuted; t++)
+			{ Thread.Sleep(100); }
+			return proxy.ResetExecuted;
 		}
 
 		[Fact]
@@ -117,6 +134,19 @@ namespace CaldaNix
 			Assert.Equal(6500, proxy.EscResetPort);
 			Assert.Equal("localhost", proxy.EscResetMaster);
 			Assert.Equal(new[] { "localhost" }, proxy.EscControllers);
+		}
+
+		[Fact]
+		public void Close_FreesPortAndStopsServing()
+		{
+			Cell("localhost", "kcp.invalid", "localhost", "c1.invalid");
+			remoting = new EscRemoting();
+			remoting.Open();
+			remoting.Close();
+			TcpListener listener = new TcpListener(IPAddress.Any, port);
+			listener.Start();
+			listener.Stop();
+			Assert.False(RequestReset());
 		}
 	}
 }
