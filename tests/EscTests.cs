@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
 using System.Threading;
 using Microsoft.Win32;
 using Xunit;
@@ -73,6 +75,17 @@ namespace CaldaNix
 			{ Station("Controller" + (i / 2 + 1), controllers[i], controllers[i + 1]); }
 		}
 
+		private void Serve()
+		{
+			remoting = new EscRemoting();
+			try
+			{ remoting.Open(); }
+			catch (RemotingException)
+			{
+				// Mono: der Dienst bleibt je Prozess registriert, ein zweites Open() meldet das erst nach dem Kanal
+			}
+		}
+
 		private static bool RequestReset()
 		{
 			EscFuncProxy proxy = new EscFuncProxy();
@@ -137,16 +150,33 @@ namespace CaldaNix
 		}
 
 		[Fact]
+		public void ResetRequest_ResetsControllersThroughMaster()
+		{
+			Cell("localhost", "kcp.invalid", "localhost", "c1.invalid");
+			Serve();
+			Assert.True(RequestReset());
+		}
+
+		[Fact]
+		public void ResetRequest_SkipsUnreachableController()
+		{
+			Cell("localhost", "kcp.invalid", "c1.invalid", "c1.invalid", "localhost", "c2.invalid");
+			Serve();
+			Assert.True(RequestReset());
+		}
+
+		[Fact]
 		public void Close_FreesPortAndStopsServing()
 		{
 			Cell("localhost", "kcp.invalid", "localhost", "c1.invalid");
-			remoting = new EscRemoting();
-			remoting.Open();
+			Serve();
 			remoting.Close();
 			TcpListener listener = new TcpListener(IPAddress.Any, port);
 			listener.Start();
 			listener.Stop();
 			Assert.False(RequestReset());
+			// die Anfrage meldet selbst einen Client-Kanal "tcp" an, der ein späteres Open() blockierte
+			ChannelServices.UnregisterChannel(ChannelServices.GetChannel("tcp"));
 		}
 	}
 }
