@@ -16,7 +16,7 @@ namespace CaldaNix
 	/// </summary>
 	public class EscTests : IDisposable
 	{
-		private static readonly string dir = Path.Combine(Path.GetTempPath(), "esc-tests-" + Guid.NewGuid());
+		private static readonly string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "esc-tests");
 		private static readonly int port = FreePort();
 		private EscRemoting remoting;
 
