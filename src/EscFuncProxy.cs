@@ -296,7 +296,7 @@ namespace CaldaNix
 
 			case ResetMfcStateType.startReset:
 				resetData = 1;
-				EscReset(ref resetData);
+				Reset(ref resetData);
 				ResetTimer.Interval = 1100;
 				resetMfcState = ResetMfcStateType.endReset;
 				ResetTimer.Enabled = true;
@@ -304,7 +304,7 @@ namespace CaldaNix
 
 			case ResetMfcStateType.endReset:
 				resetData = 0;
-				EscReset(ref resetData);
+				Reset(ref resetData);
 				resetMfcState = ResetMfcStateType.ready;
 				ResetExecuted = true;
 				ResetTimer.Enabled = false;
