@@ -32,10 +32,10 @@ namespace CaldaNix
 		public EscTests()
 		{
 			Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\LANDALIA Roboter GmbH", false);
-			// Finalizer alter Proxies rufen DeInit: vor dem nächsten Init abarbeiten
+			new EscFuncProxy().ResetExecuted = false;
+			// Finalizer alter Proxies (auch des eben erzeugten) rufen DeInit: vor dem Test abarbeiten
 			GC.Collect();
 			GC.WaitForPendingFinalizers();
-			new EscFuncProxy().ResetExecuted = false;
 		}
 
 		public void Dispose()
