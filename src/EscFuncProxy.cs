@@ -18,6 +18,7 @@ namespace CaldaNix
 		private static uint mTableSize=512;
 		private static bool mResetExecuted=false;
 		private static uint[] dataTable = new uint[mTableSize];
+		private static int instances = 0;
 
 		[DllImport("ESCFunc", EntryPoint = "EscInit")]
 		private static extern void EscInit(ref uint n);
@@ -176,12 +177,15 @@ namespace CaldaNix
 		{
 			// Events verfügbar machen
 			ResetTimer.Elapsed += new ElapsedEventHandler(ResetTimerRoutine);
+			System.Threading.Interlocked.Increment(ref instances);
 			Init(ref initValue);
 		}
 
 		~EscFuncProxy()
 		{
-			DeInit();
+			// Treiber erst freigeben, wenn kein Proxy mehr lebt
+			if (System.Threading.Interlocked.Decrement(ref instances) == 0)
+			{ DeInit(); }
 		}
 
 		public void Init(ref uint n)

@@ -33,7 +33,7 @@ namespace CaldaNix
 		{
 			Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\LANDALIA Roboter GmbH", false);
 			new EscFuncProxy().ResetExecuted = false;
-			// Finalizer alter Proxies (auch des eben erzeugten) rufen DeInit: vor dem Test abarbeiten
+			// Finalizer alter Proxies (auch des eben erzeugten) rufen zuletzt DeInit: vor dem Test abarbeiten
 			GC.Collect();
 			GC.WaitForPendingFinalizers();
 		}
@@ -103,6 +103,13 @@ namespace CaldaNix
 			proxy.GetVersion(ref version);
 			proxy.GetNodes(ref nodes);
 			Assert.Equal(258u, version);
+			Assert.Equal(3u, nodes);
+
+			// ein weiterer Proxy wird eingesammelt: der Treiber bleibt für diesen initialisiert
+			new Action(() => new EscFuncProxy())();
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			proxy.GetNodes(ref nodes);
 			Assert.Equal(3u, nodes);
 
 			proxy.DeInit();
