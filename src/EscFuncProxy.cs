@@ -224,6 +224,7 @@ namespace CaldaNix
 				EscReadEx(dataTable, ref n); }
 			catch (Exception) 
 			{ 
+				n = 0;
 			}
 			return dataTable;
 		}
