@@ -53,7 +53,7 @@ namespace CaldaNix
 						
 						key = Registry.LocalMachine.OpenSubKey(escDiagPath);
 						if (key!=null)
-						{ tcpPort = (int)key.GetValue("EscResetPort", tcpPort); }
+						{ tcpPort = (int)key.GetValue("EscResetPort", tcpPort); key.Close(); }
 					}
 					catch (Exception)
 					{ 
@@ -87,8 +87,10 @@ namespace CaldaNix
 							{
 								name = (string)subkey.GetValue("WinName","localhost");
 								ipString = (string)subkey.GetValue("WinIP","127.0.0.1");
+								subkey.Close();
 							}
 						}
+						key.Close();
 					}
 				} // EOF try
 				catch (Exception)
@@ -133,6 +135,7 @@ namespace CaldaNix
 							{
 								string name	= (string)subkey.GetValue("WinName","localhost");
 								string ipString	= (string)subkey.GetValue("WinIP","127.0.0.1");
+								subkey.Close();
 								try
 								{
 									Dns.Resolve(name);
@@ -148,7 +151,7 @@ namespace CaldaNix
 							{ moreControllers = false; }
 
 						}
-						
+						key.Close();
 					}
 				} // EOF try
 				catch (Exception)
