@@ -49,9 +49,7 @@ namespace CaldaNix
 				try
 					{
 						// ggf. Wert aus Registry überschreibt Voreinstellung
-						RegistryKey key = null;
-						
-						key = Registry.LocalMachine.OpenSubKey(escDiagPath);
+						RegistryKey key = Registry.LocalMachine.OpenSubKey(escDiagPath);
 						if (key!=null)
 						{ tcpPort = (int)key.GetValue("EscResetPort", tcpPort); key.Close(); }
 					}
@@ -73,10 +71,9 @@ namespace CaldaNix
 				try
 				{
 					// Den Namen der KCP-Station zurückholen
-					RegistryKey key = null;
 					string	kcpHost = string.Empty;
 
-					key = Registry.LocalMachine.OpenSubKey(cellMapPath);
+					RegistryKey key = Registry.LocalMachine.OpenSubKey(cellMapPath);
 					if (key!=null)
 					{
 						kcpHost = (string)key.GetValue("KCPHost");
@@ -119,9 +116,7 @@ namespace CaldaNix
 
 				try
 				{
-					RegistryKey key = null;
-
-					key = Registry.LocalMachine.OpenSubKey(cellMapPath);
+					RegistryKey key = Registry.LocalMachine.OpenSubKey(cellMapPath);
 					if (key!=null)
 					{
 						bool moreControllers = true;
