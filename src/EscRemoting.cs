@@ -91,9 +91,8 @@ namespace CaldaNix
                 return;
             }
 
-            Type type = typeof( EscFuncProxy );
             RemotingConfiguration.RegisterWellKnownServiceType ( 
-					type,  "CaldaNix.IEscFuncProxy",
+					typeof( EscFuncProxy ),  "CaldaNix.IEscFuncProxy",
 						WellKnownObjectMode.Singleton );
         }
 
